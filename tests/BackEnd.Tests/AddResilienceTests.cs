@@ -105,7 +105,7 @@ namespace BackEnd.Tests
             Assert.Equal(1, context["cntRetries"]);
 
             calls = 0;
-            response = await retry.ExecuteAsync(_ => ++calls == 1
+            await retry.ExecuteAsync(_ => ++calls == 1
                 ? throw new HttpRequestException()
                 : Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)), NewContext());
             Assert.Equal(2, calls);
