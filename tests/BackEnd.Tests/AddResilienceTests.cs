@@ -215,12 +215,19 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// Disabled entries and entries not added to the repository are not registered, and a Wrap
-        /// listed before its inner entries throws when the registry is built
+        /// Disabled entries and entries not added to the repository are not registered, a Wrap
+        /// skips a Cache entry and runs a single remaining policy, and a Wrap listed before its
+        /// inner entries throws when the registry is built
         /// </summary>
         [Fact]
-        public void Registry_SkipsDisabledAndUnaddedEntries_AndWrapNeedsEarlierEntries()
+        public async Task Registry_SkipsDisabledAndUnaddedEntries_AndWrapNeedsEarlierEntries()
         {
+            var (_, cacheRegistry) = Build(Config([CacheEntry, "Name=r;Type=Retry;MaxRetries=1",
+                "Name=w;Type=Wrap;Policies:0=c;Policies:1=r"]));
+            var response = await cacheRegistry.Get<IAsyncPolicy<HttpResponseMessage>>("w")
+                .ExecuteAsync(_ => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)), NewContext());
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+
             var (_, registry) = Build(Config(["Name=d;Type=Timeout;TimeoutSeconds=1;Disabled=true",
                 "Name=n;Type=Timeout;TimeoutSeconds=1;AddToRepository=false", "Name=t;Type=Timeout;TimeoutSeconds=1",
                 "Name=r;Type=Retry;MaxRetries=1", "Name=w;Type=Wrap;Policies:0=d;Policies:1=n;Policies:2=r;Policies:3=t"]));
@@ -234,7 +241,8 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// A configuration reload rebuilds the registry: a removed policy is gone, a new one is there
+        /// A configuration reload rebuilds the registry: a removed policy is gone, a new one is there,
+        /// and a Cache entry new on reload (no cache provider) registers nothing
         /// </summary>
         [Fact]
         public void Reload_RebuildsRegistry()
@@ -244,9 +252,18 @@ namespace BackEnd.Tests
             Assert.True(registry.ContainsKey("t1"));
 
             configuration["Resilience:Policies:0:Name"] = "t2";
+            configuration["Resilience:Policies:1:Name"] = "c";
+            configuration["Resilience:Policies:1:Type"] = "Cache";
+            configuration["Resilience:Policies:1:AddToRepository"] = "true";
+            configuration["Resilience:Policies:2:Name"] = "t3";
+            configuration["Resilience:Policies:2:Type"] = "Timeout";
+            configuration["Resilience:Policies:2:AddToRepository"] = "true";
+            configuration["Resilience:Policies:2:TimeoutSeconds"] = "1";
             configuration.Reload();
             Assert.False(registry.ContainsKey("t1"));
             Assert.True(registry.ContainsKey("t2"));
+            Assert.False(registry.ContainsKey("c"));
+            Assert.True(registry.ContainsKey("t3"));
         }
     }
 }

@@ -35,9 +35,10 @@ namespace Microsoft.Extensions.DependencyInjection
             //Resilience settings
             services.Configure<ResiliencePolicySettings>(configuration.GetSection(ResiliencePolicySettings.Resilience));
 
-            // A throwaway provider reads the bound settings during registration, so later changes
-            // to the configuration do not alter which services are registered here.
-            var sp = services.BuildServiceProvider();
+            // A throwaway provider, disposed on return, reads the bound settings during
+            // registration, so later changes to the configuration do not alter which services are
+            // registered here.
+            using var sp = services.BuildServiceProvider();
             var settings = sp.GetService<IOptionsMonitor<ResiliencePolicySettings>>();
             var hasSettings =
                 settings!.CurrentValue.Policies != null &&
@@ -57,8 +58,9 @@ namespace Microsoft.Extensions.DependencyInjection
                 //Caching service (distributed provider by settings/options)
                 services.AddDistributedCacheService(configuration);
 
-                //Caching provider
-                var cacheService = services.BuildServiceProvider().GetService<IDistributedCache>();
+                //Caching provider (probed on a throwaway provider, disposed with the cache it built)
+                using var probe = services.BuildServiceProvider();
+                var cacheService = probe.GetService<IDistributedCache>();
                 // No distributed cache was registered, so the provider wraps IMemoryCache, which
                 // must be registered for resolution to succeed.
                 if (cacheService == null)

@@ -141,11 +141,16 @@ namespace syntax.Net.Resilience
                                 continue;
                             }
 
-                            var policy = Get<IAsyncPolicy<HttpResponseMessage>>(p);
+                            // A Cache policy is typed for string results, and an entry of no
+                            // built type registers nothing: neither can join the HTTP wrap, so
+                            // each is skipped with a warning like a missing name.
+                            TryGet<IsPolicy>(p, out var registered);
+                            var policy = registered as IAsyncPolicy<HttpResponseMessage>;
                             if (policy == null)
                             {
-                                throw new Exception(
-                                    $"Policy {item.Name}: Wrapped/inner policy {p} not found. Hint: Configuration order is relevant.");
+                                Log.Warning("Policy {Policy}: Wrapped/inner policy {WrappedPolicy} skipped: not a policy for HTTP responses.",
+                                    item.Name, p);
+                                continue;
                             }
 
                             policies.Add(policy);
@@ -163,7 +168,9 @@ namespace syntax.Net.Resilience
                                 $"Policy {item.Name}: None of its wrapped/inner policies found active. Probably inactivated or not added to repository by configuration. Also mind order in configuration.");
 
                         // Polly nests the array in order, so the first listed inner policy is
-                        // outermost and the last sits closest to the HTTP call.
+                        // outermost and the last sits closest to the HTTP call. Polly needs two
+                        // policies to wrap, so a single one is paired with a no-op.
+                        if (policies.Count == 1) policies.Add(Policy.NoOpAsync<HttpResponseMessage>());
                         var policy = Policy.WrapAsync(policies.ToArray()).WithPolicyKey(item.Name);
                         AddOrUpdatePolicy(item.Name, policy);
                         policyDependenciesAdded.Add(item.Name);
@@ -238,10 +245,12 @@ namespace syntax.Net.Resilience
                     }
                 case PolicyType.Cache:
                     {
-                        // Only logged: the policy is still built with the null provider.
+                        // Without a provider (no Cache entry at registration), Polly cannot build
+                        // the policy, so the entry is logged and registers nothing.
                         if (CacheProvider == null)
                         {
                             Log.Error("Policy {Policy}: CacheProvider is null although this is a caching policy type", config.Name);
+                            return null;
                         }
                         // Polly's cache policy keys entries by the execution's operation key, and
                         // the delegates after the TTL set context["status"] for a hit, a miss, a
